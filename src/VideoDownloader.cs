@@ -6,6 +6,7 @@ namespace CP_Music_Downloader.Models
     using System.Threading.Tasks;
     using VideoLibrary;
     using YoutubeExplode;
+    using YoutubeExplode.Videos.Streams;
 
     internal class LibVideo : VideoDownloader
     {
