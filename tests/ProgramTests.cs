@@ -29,7 +29,7 @@ namespace CP_Music_Downloader.Tests
             Assert.Contains("Convirtiendo Video->Audio...Ok", output);
             Assert.Contains("Poniendo metaetiquetas...Ok", output);
             Assert.Equal(string.Empty, log);
-            Assert.Empty(Directory.GetFiles(this.web.DownloadsFolder));
+            Assert.Empty(Directory.GetFiles(GlobalFunctions.DOWNLOADS_DIR));
             using var file = TagLib.File.Create(Path.Combine(this.web.MusicFolder, "LOS SAMPLE - LUNA LLENA.mp3"));
             Assert.Equal(2, (int)System.Math.Round(file.Properties.Duration.TotalSeconds));
             Assert.Equal("LUNA LLENA", file.Tag.Title);

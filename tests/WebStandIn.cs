@@ -50,23 +50,12 @@ namespace CP_Music_Downloader.Tests
             string script = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "web", "webstub.py");
             this.standIn = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { script, this.port.ToString(), data }, RedirectStandardOutput = true });
             Assert.StartsWith("listening", this.standIn.StandardOutput.ReadLine());
-            this.CertificateFile = Path.Combine(data, "ca.pem");
         }
-
-        /// <summary>
-        /// The stand-in's CA certificate.
-        /// </summary>
-        public string CertificateFile { get; }
 
         /// <summary>
         /// The Music folder of the program's user.
         /// </summary>
         public string MusicFolder => Path.Combine(this.folder, "home", "Music");
-
-        /// <summary>
-        /// The program's Downloads folder.
-        /// </summary>
-        public string DownloadsFolder => GlobalFunctions.DOWNLOADS_DIR;
 
         /// <summary>
         /// Runs the program as a user does, after emptying its Music and Downloads folders and its error log.
@@ -78,8 +67,8 @@ namespace CP_Music_Downloader.Tests
         {
             string log = Path.Combine(GlobalFunctions.WORKING_DIR, "Errors.log");
             File.Delete(log);
-            Directory.CreateDirectory(this.DownloadsFolder);
-            foreach (string file in Directory.GetFiles(this.MusicFolder).Concat(Directory.GetFiles(this.DownloadsFolder)))
+            Directory.CreateDirectory(GlobalFunctions.DOWNLOADS_DIR);
+            foreach (string file in Directory.GetFiles(this.MusicFolder).Concat(Directory.GetFiles(GlobalFunctions.DOWNLOADS_DIR)))
             {
                 File.Delete(file);
             }
@@ -89,7 +78,7 @@ namespace CP_Music_Downloader.Tests
             args.ToList().ForEach(start.ArgumentList.Add);
             start.Environment["HOME"] = Path.Combine(this.folder, "home");
             start.Environment["HTTPS_PROXY"] = "http://127.0.0.1:" + this.port;
-            start.Environment["SSL_CERT_FILE"] = this.CertificateFile;
+            start.Environment["SSL_CERT_FILE"] = Path.Combine(this.folder, "data", "ca.pem");
             using Process program = Process.Start(start);
             program.StandardInput.Write(input);
             program.StandardInput.Close();
