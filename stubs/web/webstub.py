@@ -11,7 +11,7 @@ SSL_CERT_FILE) and serves the hosts from a data folder:
   lyrics/ARTIST/TITLE.txt   lyrics served at www.azlyrics.com/lyrics/ARTIST/TITLE.html
   covers/PATH          file served at is1-ssl.mzstatic.com/PATH
 Usage: webstub.py PORT DATA"""
-import http.server, json, os, re, ssl, subprocess, sys, urllib.parse
+import http.server, json, os, ssl, subprocess, sys, urllib.parse
 
 HOSTS = ["www.youtube.com", "itunes.apple.com", "www.azlyrics.com", "is1-ssl.mzstatic.com"]
 LYRICS_MARK = ("<!-- Usage of azlyrics.com content by any third-party lyrics provider is prohibited "
@@ -85,17 +85,15 @@ class Handler(http.server.BaseHTTPRequestHandler):
             self.search(query.get("term", ""), int(query.get("limit", 50)))
         elif self.host == "www.azlyrics.com" and url.path.startswith("/lyrics/") and url.path.endswith(".html"):
             self.lyrics(url.path[len("/lyrics/"):-len(".html")])
-        elif self.host == "is1-ssl.mzstatic.com" and os.path.isfile(self.data("covers", url.path.lstrip("/"))):
-            with open(self.data("covers", url.path.lstrip("/")), "rb") as f:
+        elif self.host == "is1-ssl.mzstatic.com" and os.path.isfile(self.data("covers", url.path[1:])):
+            with open(self.data("covers", url.path[1:]), "rb") as f:
                 self.send(200, f.read(), "image/jpeg")
         else:
             self.send(404, "Not found")
 
     def media_file(self, video_id):
-        for extension in ("m4a", "mp4"):
-            if os.path.isfile(self.data("media", video_id + "." + extension)):
-                return self.data("media", video_id + "." + extension)
-        return None
+        paths = [self.data("media", video_id + extension) for extension in (".m4a", ".mp4")]
+        return next((path for path in paths if os.path.isfile(path)), None)
 
     def player(self, video_id):
         with open(self.data("videos.json"), encoding="utf-8") as f:
