@@ -65,10 +65,10 @@ class Program
             Console.Write("Poniendo metaetiquetas...");
             tagger.SetMetaTags();
             string final_mp3 = tagger.GetFinalFileName();
-            System.IO.File.Move(GlobalFunctions.downloaded_video, final_mp3);
+            System.IO.File.Move(GlobalFunctions.downloaded_video, final_mp3, true);
             string final_mp3_name = System.IO.Path.GetFileName(final_mp3);
             string lib_music_filename = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyMusic), final_mp3_name);
-            System.IO.File.Move(final_mp3, lib_music_filename);
+            System.IO.File.Move(final_mp3, lib_music_filename, true);
         }
     }
 }

@@ -211,7 +211,7 @@ namespace CP_Music_Downloader.Models
             string title = RemoveParenthesis(s);
             string replacer = "¬";
 
-            foreach (string x in new string[] { "-", "ft" })
+            foreach (string x in new string[] { "-", " ft " })
             {
                 title = title.Replace(x, replacer);
             }
@@ -253,8 +253,8 @@ namespace CP_Music_Downloader.Models
                 try
                 {
                     index = output.IndexOf("(");
-                    int lastIndex = output.IndexOf(")");
-                    output = output.Remove(index, lastIndex - index + 1).Trim();
+                    int lastIndex = output.IndexOf(")", index);
+                    output = lastIndex < 0 ? output.Substring(0, index) : output.Remove(index, lastIndex - index + 1).Trim();
                 }
                 catch (Exception)
                 {

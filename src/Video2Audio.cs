@@ -29,6 +29,10 @@ namespace CP_Music_Downloader.Models
                 {
                     p.Start();
                     p.WaitForExit();
+                    if (p.ExitCode != 0)
+                    {
+                        throw new System.Exception("ffmpeg exit code " + p.ExitCode);
+                    }
                     p.Close();
 
                     GlobalFunctions.PrintOk();

@@ -6,13 +6,14 @@ namespace CP_Music_Downloader.Models
     using System.Threading.Tasks;
     using VideoLibrary;
     using YoutubeExplode;
+    using YoutubeExplode.Videos;
     using YoutubeExplode.Videos.Streams;
 
     internal class LibVideo : VideoDownloader
     {
         public LibVideo(string url)
         {
-            this.video_url = url.Contains("&") ? url.Substring(0, url.IndexOf('&')) : url;
+            this.video_url = VideoId.TryParse(url) is VideoId id ? "https://www.youtube.com/watch?v=" + id : url;
             this.video_id = this.video_url.Substring(this.video_url.IndexOf("=") + 1);
         }
 
@@ -65,7 +66,7 @@ namespace CP_Music_Downloader.Models
     {
         public YouTubeExplode(string url)
         {
-            this.video_url = url.Contains("&") ? url.Substring(0, url.IndexOf('&')) : url;
+            this.video_url = VideoId.TryParse(url) is VideoId id ? "https://www.youtube.com/watch?v=" + id : url;
             this.video_id = this.video_url.Substring(this.video_url.IndexOf("=") + 1);
         }
 

@@ -18,6 +18,7 @@ namespace CP_Music_Downloader.Tests
         public ProgramTests(WebStandIn web)
         {
             this.web = web;
+            this.web.Clear();
         }
 
         [Fact]
@@ -40,12 +41,19 @@ namespace CP_Music_Downloader.Tests
             Assert.StartsWith("Luna llena sobre el mar", file.Tag.Lyrics);
             Assert.EndsWith("nadie sabe a dónde va", file.Tag.Lyrics);
             Assert.Equal(TagLib.PictureType.FrontCover, Assert.Single(file.Tag.Pictures).Type);
+
+            // The same song downloaded again replaces the one in the Music folder.
+            this.web.Run(string.Empty, Url + "tstAudio001");
+            Assert.Empty(Directory.GetFiles(GlobalFunctions.DOWNLOADS_DIR));
+            Assert.Single(Directory.GetFiles(this.web.MusicFolder));
         }
 
-        [Fact]
-        public void UrlTypedAtThePromptIsFiled()
+        [Theory]
+        [InlineData(Url + "tstAudio001")]
+        [InlineData("https://youtu.be/tstAudio001")]
+        public void UrlTypedAtThePromptIsFiled(string url)
         {
-            var (output, _) = this.web.Run(Url + "tstAudio001\n");
+            var (output, _) = this.web.Run(url + "\n");
 
             Assert.Contains("URL A DESCARGAR: ", output);
             Assert.True(File.Exists(Path.Combine(this.web.MusicFolder, "LOS SAMPLE - LUNA LLENA.mp3")));

@@ -1,6 +1,7 @@
 namespace CP_Music_Downloader.Tests
 {
     using System.IO;
+    using System.Threading.Tasks;
     using CP_Music_Downloader.Models;
     using Xunit;
 
@@ -24,11 +25,26 @@ namespace CP_Music_Downloader.Tests
             Assert.Equal("SONG", this.tagger.ClearTitle("Song (Official Video) [HD]"));
             Assert.Equal("SONG", this.tagger.ClearTitle("Song - Remastered"));
             Assert.Equal("SONG", this.tagger.ClearTitle("Song ft. Other"));
+            Assert.Equal("LEFT BEHIND", this.tagger.ClearTitle("Left Behind"));
             Assert.Equal("ARTIST", this.tagger.ClearArtist("Artist, Other - Topic"));
             Assert.Equal("song", this.tagger.RemoveParenthesis("Song {Live} (Remix"));
             Assert.Equal("ab", this.tagger.RemoveParenthesis("A.B"));
             Assert.Equal("Artist", this.tagger.RemoveDashes(" Artist - Topic"));
             Assert.Equal("cancionn", this.tagger.UriEncode("Canción Ñ"));
+            var cleared = Task.Run(() => this.tagger.RemoveParenthesis("(Live) (Remix"));
+            Assert.True(cleared.Wait(5000), "an unclosed bracket first in the text did not end");
+            Assert.Equal(string.Empty, cleared.Result);
+        }
+
+        [Fact]
+        public void ConversionThatFfmpegRefusesFails()
+        {
+            Directory.CreateDirectory(GlobalFunctions.DOWNLOADS_DIR);
+            string video = Path.Combine(GlobalFunctions.DOWNLOADS_DIR, "corrupt.m4a");
+            File.WriteAllText(video, "not media");
+
+            Assert.False(new Video2Audio(video).Convert());
+            Assert.False(File.Exists(Path.ChangeExtension(video, "mp3")));
         }
 
         [Fact]

@@ -58,7 +58,19 @@ namespace CP_Music_Downloader.Tests
         public string MusicFolder => Path.Combine(this.folder, "home", "Music");
 
         /// <summary>
-        /// Runs the program as a user does, after emptying its Music and Downloads folders and its error log.
+        /// Empties the program's Music and Downloads folders.
+        /// </summary>
+        public void Clear()
+        {
+            Directory.CreateDirectory(GlobalFunctions.DOWNLOADS_DIR);
+            foreach (string file in Directory.GetFiles(this.MusicFolder).Concat(Directory.GetFiles(GlobalFunctions.DOWNLOADS_DIR)))
+            {
+                File.Delete(file);
+            }
+        }
+
+        /// <summary>
+        /// Runs the program as a user does, after emptying its error log.
         /// </summary>
         /// <param name="input">What the user types.</param>
         /// <param name="args">The command-line arguments.</param>
@@ -67,12 +79,6 @@ namespace CP_Music_Downloader.Tests
         {
             string log = Path.Combine(GlobalFunctions.WORKING_DIR, "Errors.log");
             File.Delete(log);
-            Directory.CreateDirectory(GlobalFunctions.DOWNLOADS_DIR);
-            foreach (string file in Directory.GetFiles(this.MusicFolder).Concat(Directory.GetFiles(GlobalFunctions.DOWNLOADS_DIR)))
-            {
-                File.Delete(file);
-            }
-
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             start.ArgumentList.Add(Path.Combine(GlobalFunctions.WORKING_DIR, "CP_Music_Downloader.dll"));
             args.ToList().ForEach(start.ArgumentList.Add);
