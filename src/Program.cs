@@ -12,7 +12,7 @@ class Program
         if (Environment.GetCommandLineArgs().Count() == 1)
         {
             Console.Write("URL A DESCARGAR: ");
-            final_url = Console.ReadLine().ToString().Trim();
+            final_url = Console.ReadLine().Trim();
         }
         else
         {

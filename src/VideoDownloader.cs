@@ -89,7 +89,6 @@ namespace CP_Music_Downloader.Models
                 var youtube = new YoutubeClient();
                 var streamManifest = await youtube.Videos.Streams.GetManifestAsync(this.video_url);
                 var streamInfo = streamManifest.GetAudioOnlyStreams().GetWithHighestBitrate();
-                var vid = await youtube.Videos.Streams.GetAsync(streamInfo);
                 this.video_extension = "." + streamInfo.Container;
                 await youtube.Videos.Streams.DownloadAsync(streamInfo, GetOutputFilename());
 
