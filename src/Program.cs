@@ -30,7 +30,6 @@ class Program
         Console.Write(final_url + "\n\n");
         Console.ForegroundColor = ConsoleColor.White;
 
-        //Parte A
         // Usar "LibVideo" o "YouTubeExplode"
         if (!yte.Download())
         {
@@ -42,12 +41,10 @@ class Program
             return; // El video no pudo descargarse
         }
 
-        //Parte B
         Video2Audio v2a = new Video2Audio(GlobalFunctions.downloaded_video);
         Console.Write("Convirtiendo Video->Audio...");
         if (v2a.Convert())
         {
-            //Parte C
             // Usar "LibVideo" o "YouTubeExplode"
             if (!yte.SetSongDetails())
             {
@@ -60,7 +57,6 @@ class Program
                 return; // No se encontraron los meta-tags necesarios.
             }
 
-            //Parte D
             Tagger tagger = new Tagger(GlobalFunctions.downloaded_video);
             Console.Write("Poniendo metaetiquetas...");
             tagger.SetMetaTags();
